@@ -1,0 +1,6 @@
+using System.Drawing;
+public class CustomBitmap
+{
+    public Bitmap bitmap;
+    public float ratio;
+}

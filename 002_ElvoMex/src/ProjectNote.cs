@@ -1,0 +1,6 @@
+namespace ElvoMex
+{
+    class ProjectNote
+    {
+    }
+}
