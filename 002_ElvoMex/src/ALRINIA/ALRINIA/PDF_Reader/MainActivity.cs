@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Windows;
 
-using ElvoMex.Controls;
 using System.Windows.Controls;
 
 using System.Diagnostics;
