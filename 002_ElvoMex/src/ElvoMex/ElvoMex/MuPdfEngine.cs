@@ -485,10 +485,6 @@ namespace ElvoMex
             try
             {
                 Global.Log("getPageDimension");
-                if (!isReady())
-                {
-                    return new Point(-1, -1);
-                }
                 RenderTarget target = getTargetPackAtPage(page);
                 int targetPack = (int)target.target_pack_no;
                 int targetPageIndividual = target.target_page_on_pack;
@@ -499,6 +495,11 @@ namespace ElvoMex
                     {
                         return new Point(0, 0);
                     }
+                }
+
+                if (!isReady())
+                {
+                    return new Point(-1, -1);
                 }
 
                 IntPtr pPage = LoadPage(doc, targetPageIndividual - 1);
