@@ -1234,6 +1234,7 @@ namespace ElvoMex {
                     pageList[i].Release();
                 }
                 pageList = null;
+                MuPdfEngine.GlobalDispose();
             }
             zoomPercent = 100;
 

@@ -169,6 +169,7 @@ namespace ElvoMex
                                 
                 this.db_file_path = db_file_path;
 
+                this.reader.Reset();
                 this.reader.ReInit(guid, dir_path, bookid, this.book_id_offset, page_count, pack_size, current_page, invert_reading, start_with_two_page, 
                     color_mode, userToken, syncLastRead, has_struct, mediaURL);
                 reader.MinHeight = 768;
