@@ -77,6 +77,11 @@ namespace ElvoMex
         // one page, ready as a WPF image; ratio is its width / height
         public void updateBitmapData(ImageSource image, float ratio, int page_no, bool isThumb, int reader_width, int reader_height, MuPdfEngine engine)
         {
+            setBitmapData(image, ratio, page_no, isThumb, false);
+        }
+
+        private void setBitmapData(ImageSource image, float ratio, int page_no, bool isThumb, bool twoPageMode)
+        {
             // keep the side that the reader fits, the other follows the rendered ratio
             if (MuPdfPageAdapter.isFitPageWidth())
             {
@@ -88,7 +93,7 @@ namespace ElvoMex
             }
             this.pageNo = page_no;
             this.thumbnailShown = isThumb;
-            this.twoPageMode = false;
+            this.twoPageMode = twoPageMode;
             this.BitmapData = image;
         }
 
@@ -105,9 +110,8 @@ namespace ElvoMex
                     g.DrawImage(left, 0, 0, left.Width, left.Height);
                     g.DrawImage(right, left.Width, 0, right.Width, right.Height);
                 }
-                updateBitmapData(BitmapWorker.bitmapToBitmapImage(spread), ratio, page_no, isThumb, -1, -1, engine);
+                setBitmapData(BitmapWorker.bitmapToBitmapImage(spread), ratio, page_no, isThumb, true);
             }
-            this.twoPageMode = true;
         }
 
         public void releaseBitmapData()
