@@ -362,7 +362,7 @@ namespace ElvoMex {
         public void goPrevPageInBackground() {
 
             int step = 1;
-            if (isTwoPage) {
+            if (isTwoPage && curr_page != 2) {
                 step = 2;
             }
 
@@ -1055,7 +1055,7 @@ namespace ElvoMex {
                 if (newPercent > Constants.ZOOM_MAX_PERCENT) {
                     newPercent = Constants.ZOOM_MAX_PERCENT;
                 }
-            } else if (this.zoomPercent == Constants.ZOOM_MAX_PERCENT) {
+            } else {
                 return; //already at max zoom
             }
             this.applyZoom(newPercent);
@@ -1076,7 +1076,7 @@ namespace ElvoMex {
                 if (this.zoomPercent == Constants.ZOOM_MIN_PERCENT) {
                   return; //already at min zoom
                 }
-                this.zoomPercent = Constants.ZOOM_MIN_PERCENT;
+                newPercent = Constants.ZOOM_MIN_PERCENT;
             }
             Global.Log("zoomOut at: " + zoomPercent);
             this.applyZoom(newPercent);

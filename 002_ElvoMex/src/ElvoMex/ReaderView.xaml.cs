@@ -1137,7 +1137,7 @@ namespace ElvoMex
                         this.scroll_counter = 0;
                         int page_no = this.determineCurrentPageIndexFromScrollOffset();
 
-                        int real_page_no = MuPdfPageAdapter.isTwoPage ? page_no * 2 : page_no;
+                        int real_page_no = MuPdfPageAdapter.isTwoPage ? this.pageList[page_no - 1].getPageNo() : page_no;
                         this.pageNoTxt.Text = String.Empty + real_page_no;
                     }
                     else

@@ -115,7 +115,7 @@ namespace ElvoMex
                 }
                 else
                 {
-                    instance.ReInit(guid, dir_path, username, booktitle, bookid, page_count, pack_size, current_page, db_file_path, invert_reading, start_with_two_page, color_mode,
+                    instance.ReInit(guid, dir_path, username, booktitle, bookid, bookid_offset, page_count, pack_size, current_page, db_file_path, invert_reading, start_with_two_page, color_mode,
                         userToken, syncLastRead, has_struct, mediaURL);
                 }
             }
@@ -158,7 +158,7 @@ namespace ElvoMex
         }
 
         [HandleProcessCorruptedStateExceptions]
-        private void ReInit(string guid, string dir_path, string username, string booktitle, string bookid, string page_count, string pack_size, string current_page, string db_file_path, bool invert_reading, bool start_with_two_page, Global.RENDERING_MODE color_mode,
+        private void ReInit(string guid, string dir_path, string username, string booktitle, string bookid, string bookid_offset, string page_count, string pack_size, string current_page, string db_file_path, bool invert_reading, bool start_with_two_page, Global.RENDERING_MODE color_mode,
                         String userToken, bool syncLastRead, bool has_struct, String mediaURL)
         {
             try
@@ -166,6 +166,7 @@ namespace ElvoMex
                 this.username = username;
                 this.book_title = booktitle;
                 this.book_id = bookid;
+                this.book_id_offset = bookid_offset;
                                 
                 this.db_file_path = db_file_path;
 
