@@ -75,7 +75,9 @@ namespace ElvoMex
         {
             try
             {
+                this.Closed -= new EventHandler(onWindowClosed);
                 webView.Dispose();
+                this.Close();
             }
             catch (Exception e)
             {
