@@ -52,18 +52,19 @@ namespace AlriniaHost
         }
 
         // the host's database, made from the schema that ships with Global when it is missing,
-        // with the one user and the book that the reader saves its state to
+        // with the one user; and the row of the book that the reader saves its state to, when it lacks one
         private static void CreateDatabase(string db_file_path, string book_id)
         {
-            if (File.Exists(db_file_path))
-            {
-                return;
-            }
+            bool is_new = !File.Exists(db_file_path);
             using (SQLiteConnection con = new SQLiteConnection("data source = " + db_file_path))
             {
                 con.Open();
-                new SQLiteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host_database.sql")), con).ExecuteNonQuery();
-                SQLiteCommand cmd = new SQLiteCommand("INSERT INTO users VALUES (0, '0', '1', '0'); INSERT INTO mybooks VALUES (@bookid, 1);", con);
+                if (is_new)
+                {
+                    new SQLiteCommand(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host_database.sql")), con).ExecuteNonQuery();
+                    new SQLiteCommand("INSERT INTO users VALUES (0, '0', '1', '0');", con).ExecuteNonQuery();
+                }
+                SQLiteCommand cmd = new SQLiteCommand("INSERT INTO mybooks SELECT @bookid, 1 WHERE NOT EXISTS (SELECT 1 FROM mybooks WHERE book_id = @bookid);", con);
                 cmd.Parameters.AddWithValue("@bookid", book_id);
                 cmd.ExecuteNonQuery();
             }
