@@ -1780,6 +1780,12 @@ namespace ElvoMex
                 this.has_struct = has_struct;
                 this.mediaURL = mediaURL;
 
+                // the new book's notice and media button, as a new window shows them
+                this.invertReadingTooltipsConfirmed = false;
+                this.invertReadingTooltip.Visibility = this.isInvertReading ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                this.closeMedia_Click(null, null);
+                this.viewMediaBtn.Visibility = this.has_struct ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+
                 this.total_pack = (this.page_count / this.pack_size) + ((this.page_count % this.pack_size) > 0 ? 1 : 0);
 
                 this.color_mode = color_mode; // also apply for new window opening

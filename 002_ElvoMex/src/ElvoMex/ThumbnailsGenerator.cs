@@ -53,8 +53,15 @@ namespace ElvoMex
 
         public void execute(ObservableCollection<ALRINIAPdfPageModel> list, int current_page, string guid, string dir_path, string book_id_compacted, string book_id_offset, int total_page, int total_pack, int page_per_pack, int reader_width, int reader_height)
         {
+            Thread previous = Executor;
+            if (previous != null)
+            {
+                _should_stop = true;
+                previous.Join();
+            }
+
             PageList = list;
-            queue.Clear();
+            queue = new List<int>();
             for (int i = 0; i < list.Count; i++)
             {
                 queue.Add(this.PageList[i].getPageNo());
@@ -131,7 +138,6 @@ namespace ElvoMex
                     getThumbnailsAtPage(pagesLesserThanCurPage[i]);
                 }
                 Global.Log("Thumbnail thread is being terminated!");
-                this.engine = null;
                 this.isRunning = false;
                 Released();
                 ReaderView.updateReaderLayout();
@@ -310,10 +316,6 @@ namespace ElvoMex
         {
             Global.LogMI(":::::::::::::::::::::::: call thread stop execution :::::::::::::::::::::::::::::::::::");
             _should_stop = true;
-            if (Executor != null)
-            {
-                Executor = null;
-            }
             if (cancel_token_src != null)
                 cancel_token_src.Cancel();
         }
