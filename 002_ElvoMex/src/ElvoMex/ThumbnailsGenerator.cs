@@ -56,7 +56,7 @@ namespace ElvoMex
             Thread previous = Executor;
             if (previous != null)
             {
-                _should_stop = true;
+                stopExecution();
                 previous.Join();
             }
 
