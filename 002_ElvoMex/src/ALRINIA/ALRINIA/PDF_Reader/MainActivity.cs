@@ -14,7 +14,7 @@ namespace ElvoMex
 {
     public class MainActivity : IDisposable
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowDisplayAffinity")]
+        [DllImport("user32.dll", EntryPoint = "SetWindowDisplayAffinity")]
         private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, int dwAffinity);
         private delegate void InvokeDelegate();
         private const string ALRINIA_WINDOW_TITLE = "ALRINIA: Mobile E-Books - ";
@@ -45,8 +45,8 @@ namespace ElvoMex
                 this.mediaURL = mediaURL;
 
                 this.reader = new ReaderView(guid, dir_path, bookid, bookid_offset, page_count, pack_size, current_page, invert_reading, db_file_path, start_with_two_page, color_mode, userToken, syncLastRead, has_struct, mediaURL);
-                reader.MinHeight = 768;
-                reader.MinWidth = 1050;
+                reader.MinHeight = ReaderView.MIN_HEIGHT;
+                reader.MinWidth = ReaderView.MIN_WIDTH;
                 reader.Title = booktitle + " reader";
                 reader.Show();
                     
@@ -91,14 +91,14 @@ namespace ElvoMex
                 String page_count = "" + ipage_count;
                 String pack_size = "" + ipack_size;
                 String current_page = "" + icurrent_page;
-                bool invert_reading = (iinvert_reading == 1) ? true : false;
-                bool start_with_two_page = (istart_with_two_page == 1) ? true : false;
-                bool syncLastRead = (isyncLastRead == 1) ? true:false;
+                bool invert_reading = iinvert_reading == 1;
+                bool start_with_two_page = istart_with_two_page == 1;
+                bool syncLastRead = isyncLastRead == 1;
                 String userToken = Marshal.PtrToStringAnsi(chusertoken);
-                bool has_struct = (ihas_struct == 1) ? true:false;
+                bool has_struct = ihas_struct == 1;
                 string mediaURL = Marshal.PtrToStringAnsi(chmediaURL);
 
-                ElvoMex.Global.RENDERING_MODE color_mode = Global.RENDERING_MODE.DAY_MODE;
+                Global.RENDERING_MODE color_mode = Global.RENDERING_MODE.DAY_MODE;
                 if (istart_color_mode == 1)
                 {
                     color_mode = Global.RENDERING_MODE.NIGHT_MODE;
@@ -132,8 +132,7 @@ namespace ElvoMex
         {
             try
             {                
-                var boolProcInfo = (has_bad_proc == 1) ? true : false;
-                if (boolProcInfo)
+                if (has_bad_proc == 1)
                 {
                     string detectedBadProc = Marshal.PtrToStringAnsi(badProc);
                     if (instance != null)
@@ -173,8 +172,8 @@ namespace ElvoMex
                 this.reader.Reset();
                 this.reader.ReInit(guid, dir_path, bookid, this.book_id_offset, page_count, pack_size, current_page, invert_reading, start_with_two_page, 
                     color_mode, userToken, syncLastRead, has_struct, mediaURL);
-                reader.MinHeight = 768;
-                reader.MinWidth = 1050;
+                reader.MinHeight = ReaderView.MIN_HEIGHT;
+                reader.MinWidth = ReaderView.MIN_WIDTH;
                 reader.Title = booktitle;
                 reader.Dispatcher.BeginInvoke(new InvokeDelegate(bringWindowToFront));
             }
@@ -188,7 +187,7 @@ namespace ElvoMex
         {
             reader.Show();
             reader.Activate();
-            reader.WindowState = System.Windows.WindowState.Maximized;
+            reader.WindowState = WindowState.Maximized;
             reader.Focus();
         }
 
@@ -235,7 +234,7 @@ namespace ElvoMex
 
         public static void Terminate()
         {
-            ElvoMex.MainActivity.ClosePdfReader();
+            ClosePdfReader();
         }
 
 
