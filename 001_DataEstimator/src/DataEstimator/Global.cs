@@ -88,7 +88,7 @@ namespace ElvoMex
             return Convert.ToBase64String(bytes);
         }
         
-        static DebugWindow er = new DebugWindow();
+        static DebugWindow debugWindow = new DebugWindow();
         public static void showDebugWindow(String msg)
         {
             if (Constants.debugable && Constants.debugWindowEnable)
@@ -96,13 +96,13 @@ namespace ElvoMex
                 StackTrace stackTrace = new StackTrace();
                 StackFrame sf = stackTrace.GetFrame(1);
                 StackFrame sf2 = stackTrace.GetFrame(3);
-                if (er == null)
+                if (debugWindow == null)
                 {
-                    er = new DebugWindow();
+                    debugWindow = new DebugWindow();
                 }
-                er.Title = "Debug";
-                er.errTxtBox.Text += "\n[" + sf.GetMethod().Name + "] [" + sf2.GetMethod().Name + "] " + msg;
-                er.Show();
+                debugWindow.Title = "Debug";
+                debugWindow.errTxtBox.Text += "\n[" + sf.GetMethod().Name + "] [" + sf2.GetMethod().Name + "] " + msg;
+                debugWindow.Show();
             }
         }
         
