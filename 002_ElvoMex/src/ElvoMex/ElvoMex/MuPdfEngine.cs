@@ -34,7 +34,7 @@ namespace ElvoMex
         [DllImport("dx3d.dll", EntryPoint = "lt_pdf_free_page", CallingConvention = CallingConvention.Cdecl)]
         public static extern void FreePage(IntPtr doc, IntPtr page);
 
-        //fz_page *fz_load_page(fz_document *doc, int gtBuff_no); 
+        //fz_page *fz_load_page(fz_document *doc, int number);
         // PAGE NO SHOULD BE 0-INDEXED.
         [DllImport("dx3d.dll", EntryPoint = "lt_pdf_load_page", CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr LoadPage(IntPtr doc, int pageNumber);
@@ -216,7 +216,7 @@ namespace ElvoMex
 
                 System.Drawing.Imaging.BitmapData bitmapData = bmp.LockBits(new System.Drawing.Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, bmp.PixelFormat);
 
-                byte* imagePointer = (byte*)(IntPtr)GetSamples(targetPixmap);
+                byte* imagePointer = (byte*)GetSamples(targetPixmap);
                 byte* scan0 = (byte*)(void*)bitmapData.Scan0;
 
                 for (int y = 0; y < height; y++)
@@ -315,7 +315,7 @@ namespace ElvoMex
                 System.Drawing.Imaging.BitmapData bitmapData = bmp.LockBits(new System.Drawing.Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, bmp.PixelFormat);
 
 
-                byte* imagePointer = (byte*)(IntPtr)GetSamples(targetPixmap);
+                byte* imagePointer = (byte*)GetSamples(targetPixmap);
                 byte* scan0 = (byte*)(void*)bitmapData.Scan0;
 
                 for (int y = 0; y < height; y++)
@@ -486,7 +486,7 @@ namespace ElvoMex
             {
                 Global.Log("getPageDimension");
                 RenderTarget target = getTargetPackAtPage(page);
-                int targetPack = (int)target.target_pack_no;
+                int targetPack = target.target_pack_no;
                 int targetPageIndividual = target.target_page_on_pack;
 
                 if (targetPack != curr_pack || curr_pack == -1)
@@ -512,10 +512,10 @@ namespace ElvoMex
 
                 FreePage(doc, pPage);
 
-                Point chap_rect = new Point((int)(mbox_mod.Right - mbox_mod.Left), (int)(mbox_mod.Bottom - mbox_mod.Top));
-                cachedPageDimensionMap.Add(page, chap_rect);
+                Point page_dimension = new Point((int)(mbox_mod.Right - mbox_mod.Left), (int)(mbox_mod.Bottom - mbox_mod.Top));
+                cachedPageDimensionMap.Add(page, page_dimension);
 
-                return chap_rect;
+                return page_dimension;
             }
             catch (System.Exception e)
             {
