@@ -14,7 +14,7 @@ namespace ElvoMex
     {
         private const int MAX_BACKWARD_THUMB_BUFFER = 10;
         private const int MAX_FORWARD_THUMB_BUFFER = 10;
-        private System.Threading.Thread Executor;
+        private Thread Executor;
         BackgroundWorker worker;
         Task render_task;
         CancellationTokenSource cancel_token_src;
@@ -158,13 +158,8 @@ namespace ElvoMex
                 int render = page_to_render;
                 if (MuPdfPageAdapter.isTwoPage)
                     render = (page_to_render / 2) + 1;
-                if (page_to_render == 1)
-                    page_to_render = 1;
-                bool __lockWasTaken = false;
-                var temp1 = PageList[render - 1];
-                try
+                lock (PageList[render - 1])
                 {
-                    System.Threading.Monitor.Enter(temp1, ref __lockWasTaken);
                     if (MuPdfPageAdapter.isTwoPage)
                     {
                         
@@ -188,22 +183,17 @@ namespace ElvoMex
                                     if (this.engine != null)
                                         page_dimen2 = this.engine.getPageDimensionAt(PageList[render - 1].getPageNo() + 1);
 
-                                    float width = (float)((float)page_dimen1.X / (float)page_dimen1.Y);
-                                    float width2 = (float)((float)page_dimen2.X / (float)page_dimen2.Y);
+                                    float ratio = (float)page_dimen1.X / page_dimen1.Y;
+                                    float ratio2 = (float)page_dimen2.X / page_dimen2.Y;
 
-                                    Global.LogMI("render: " + render + ", ratio: " + width + ", " + width2);
-                                    if (Math.Abs(width - width2) > 0.05)
+                                    Global.LogMI("render: " + render + ", ratio: " + ratio + ", " + ratio2);
+                                    if (Math.Abs(ratio - ratio2) > 0.05)
                                     {
-                                        float px = (float)page_dimen1.Y;
-                                        float eX2 = ((float)page_dimen1.Y * page_dimen2.X) / page_dimen2.Y;
-                                        float fX = page_dimen1.X + eX2;
-                                        if (fX == ReaderView.getCurrentReaderWidth())
+                                        float width2 = ((float)page_dimen1.Y * page_dimen2.X) / page_dimen2.Y;
+                                        float spread_width = page_dimen1.X + width2;
+                                        if (spread_width != ReaderView.getCurrentReaderWidth())
                                         {
-                                            
-                                        }
-                                        else
-                                        {
-                                            forced_height = (int)(ReaderView.getCurrentReaderWidth() * px / fX);
+                                            forced_height = (int)(ReaderView.getCurrentReaderWidth() * page_dimen1.Y / spread_width);
                                             forced_width = -1;
 
                                         }
@@ -230,34 +220,17 @@ namespace ElvoMex
                     {
                         if (!MuPdfPageAdapter.isTwoPage && PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap())
                         {
-                            bool __lockWasTaken2 = false;
-                            var temp2 = PageList;
-                            try
+                            lock (PageList)
                             {
-                                System.Threading.Monitor.Enter(temp2, ref __lockWasTaken2);
+                                if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
                                 {
-                                    if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
-                                    {
-                                        CustomBitmap worker = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
-                                        PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(worker.bitmap), worker.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
-                                    }
+                                    CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
+                                    PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
                                 }
-                            }
-                            finally
-                            {
-                                if (__lockWasTaken2) System.Threading.Monitor.Exit(temp2);
                             }
                         }
                     }
                 }
-                finally
-                {
-                    if (__lockWasTaken) System.Threading.Monitor.Exit(temp1);
-                }
-            }
-            catch (ArgumentException e)
-            {
-                Global.showExceptionDetailsWindow(e);
             }
             catch (Exception e)
             {
