@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Threading;
-using ElvoMex;
 using System.Drawing;
 using System.ComponentModel;
 using System.Threading.Tasks;
@@ -107,7 +106,7 @@ namespace ElvoMex {
 
             float ratio = (float)reader_height / (float)default_height;
             int height = reader_height;
-            int width = (int)(ratio * (int)default_width);
+            int width = (int)(ratio * default_width);
 
             try {
 
@@ -626,9 +625,6 @@ namespace ElvoMex {
                         }
 
                     } catch (Exception exc) {
-                        StackTrace st = new StackTrace();
-                        StackFrame sf = st.GetFrame(0);
-
                         Global.showExceptionDetailsWindow(exc);
                     }
 
@@ -931,10 +927,10 @@ namespace ElvoMex {
                             defaultDimen2.X = (int)((float)reader_height / defaultDimen2.Y * defaultDimen2.X);
                             defaultDimen2.Y = reader_height;
                         } else if (isFitWidth) {
-                            defaultDimen.Y = (int)((float)(reader_width / 2f) / defaultDimen.X * defaultDimen.Y);
+                            defaultDimen.Y = (int)((reader_width / 2f) / defaultDimen.X * defaultDimen.Y);
                             defaultDimen.X = reader_width / 2;
 
-                            defaultDimen2.Y = (int)((float)(reader_width / 2f) / defaultDimen2.X * defaultDimen2.Y);
+                            defaultDimen2.Y = (int)((reader_width / 2f) / defaultDimen2.X * defaultDimen2.Y);
                             defaultDimen2.X = reader_width / 2;
                         } else if (isZoom) {
                             int new_height = (int)(this.reader_height * (float)zoomPercent / 100f);
@@ -1090,13 +1086,7 @@ namespace ElvoMex {
                 ALRINIAPdfPageModel spm = pageList[i];
 
                 int new_height = ((spm.PageHeight) * (new_zoom_percent)) / (zoomPercent);
-                int new_width = 0;
-
-                if (isTwoPage) {
-                    new_width = ((spm.PageWidth) * (new_zoom_percent)) / (zoomPercent);
-                } else {
-                    new_width = ((spm.PageWidth) * (new_zoom_percent)) / (zoomPercent);
-                }
+                int new_width = ((spm.PageWidth) * (new_zoom_percent)) / (zoomPercent);
 
                 spm.PageHeight = new_height;
                 spm.PageWidth = new_width;
@@ -1191,7 +1181,7 @@ namespace ElvoMex {
 
         //debug stat
         private void showCurrentMemoryUsage() {
-            System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+            Process currentProcess = Process.GetCurrentProcess();
 
             Global.Log(">>>>> current memory consumption: " + currentProcess.PrivateMemorySize64 / 1048576.0f + " MB, "
                 + "peak at: " + currentProcess.PeakVirtualMemorySize64 / 1048576.0f + " MB.");
