@@ -128,25 +128,24 @@ namespace ElvoMex
 
             if (this.isInvertReading)
             {
-                this.invertReadingTooltip.Visibility = System.Windows.Visibility.Visible;
+                this.invertReadingTooltip.Visibility = Visibility.Visible;
             }
             else
             {
-                this.invertReadingTooltip.Visibility = System.Windows.Visibility.Hidden;
+                this.invertReadingTooltip.Visibility = Visibility.Hidden;
             }
-            this.webMediaViewer.Visibility = System.Windows.Visibility.Hidden;
+            this.webMediaViewer.Visibility = Visibility.Hidden;
             if (this.has_struct)
             {
-                this.viewMediaBtn.Visibility = System.Windows.Visibility.Visible;
+                this.viewMediaBtn.Visibility = Visibility.Visible;
             }
             else
             {
-                this.viewMediaBtn.Visibility = System.Windows.Visibility.Hidden;
+                this.viewMediaBtn.Visibility = Visibility.Hidden;
             }
-            this.closeMedia.Visibility = System.Windows.Visibility.Hidden;
+            this.closeMedia.Visibility = Visibility.Hidden;
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onListBoxSizeChange(object sender, SizeChangedEventArgs e)
         {
@@ -206,7 +205,6 @@ namespace ElvoMex
         }
 
         // go to shelf button
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void goToShelf(Object sender, MouseButtonEventArgs e)
         {
@@ -224,7 +222,6 @@ namespace ElvoMex
         }
 
         // go next page button
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void goNextPage(Object sender, MouseButtonEventArgs e)
         {
@@ -241,7 +238,6 @@ namespace ElvoMex
         }
 
         // go previous page button
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void goPrevPage(Object sender, MouseButtonEventArgs e)
         {
@@ -258,7 +254,6 @@ namespace ElvoMex
         }
 
         // go to next if fitting
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void goNext(Object sender, MouseButtonEventArgs e)
         {
@@ -285,7 +280,6 @@ namespace ElvoMex
         }
 
         // go to prev if fitting
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void goPrev(Object sender, MouseButtonEventArgs e)
         {
@@ -318,19 +312,18 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void viewMedia(Object sender, EventArgs e)
         {
-            if (this.webMediaViewer.Visibility == System.Windows.Visibility.Visible)
+            if (this.webMediaViewer.Visibility == Visibility.Visible)
             {
-                this.webMediaViewer.Visibility = System.Windows.Visibility.Hidden;
+                this.webMediaViewer.Visibility = Visibility.Hidden;
                 this.webMediaViewer.Navigate(new Uri("about:blank"));
                 return;
             }
 
-            this.closeMedia.Visibility = System.Windows.Visibility.Visible;
-            this.webMediaViewer.Visibility = System.Windows.Visibility.Visible;
+            this.closeMedia.Visibility = Visibility.Visible;
+            this.webMediaViewer.Visibility = Visibility.Visible;
             this.webMediaViewer.Navigate(new Uri(mediaURL));
         }
 
@@ -386,7 +379,6 @@ namespace ElvoMex
             return scrollViewer.VerticalOffset;
         }
 
-        //HandleProcessCorruptedStateExceptions       
         [HandleProcessCorruptedStateExceptions]
         private static ScrollViewer FindScrollViewer(DependencyObject parent)
         {
@@ -425,7 +417,6 @@ namespace ElvoMex
             this.isPageNoTxtWasChanged = true;
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnPageNoTxtKeyDownHandler(object sender, KeyEventArgs e)
         {
@@ -502,7 +493,6 @@ namespace ElvoMex
         }
 
         // button fitWidth
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void fitWidth(Object sender, EventArgs e)
         {
@@ -525,7 +515,6 @@ namespace ElvoMex
         }
 
         // button fitHeight
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void fitHeight(Object sender, EventArgs e)
         {
@@ -572,7 +561,6 @@ namespace ElvoMex
                 this.readerListBox.SelectedIndex = this.adapter.getCurrentPageNo() - 1;
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public void refresh()
         {
@@ -586,7 +574,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToTwoPageMode(Object sender, EventArgs e)
         {
@@ -603,7 +590,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToSinglePageMode(Object sender, EventArgs e)
         {
@@ -620,7 +606,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void zoomIn(Object sender, EventArgs e)
         {
@@ -654,7 +639,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void zoomOut(Object sender, EventArgs e)
         {
@@ -722,7 +706,6 @@ namespace ElvoMex
                 Global.showExceptionDetailsWindow(exe);
             }
         }
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void updateZoomLevelVisualInfo()
         {
@@ -731,7 +714,7 @@ namespace ElvoMex
                 // update zoom percent text all
                 zoomPercentTxt.Text = "" + this.adapter.getZoomPercentLevel();
                 // update zoom value <=> to globally sync the data
-                this.zoomSlider.Value = (double)this.adapter.getZoomPercentLevel();
+                this.zoomSlider.Value = this.adapter.getZoomPercentLevel();
                 Global.LogMI("set zoom slider value: " + adapter.getZoomPercentLevel());
             }
             catch (Exception e)
@@ -740,7 +723,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onZoomSliderMouseDown(object sender, MouseButtonEventArgs e)
         {
@@ -759,7 +741,6 @@ namespace ElvoMex
         }
 
         // on zoom slider changed
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onZoomLevelSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
@@ -813,7 +794,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onZoomSliderMouseRelease(object sender, MouseButtonEventArgs e)
         {
@@ -865,7 +845,6 @@ namespace ElvoMex
             Global.Log("zoom text change");
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnZoomLevelTxtKeyDownHandler(object sender, KeyEventArgs e)
         {
@@ -934,7 +913,6 @@ namespace ElvoMex
         }
 
         // external helper functions
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public static childItem FindVisualChild<childItem>(DependencyObject obj) where childItem : DependencyObject
         {
@@ -963,7 +941,6 @@ namespace ElvoMex
 
 
         // mouse down => drag => instant preview the page
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnReaderListMouseMove(object sender, MouseEventArgs e)
         {
@@ -1009,7 +986,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnReaderListLeftMouseButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -1026,7 +1002,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnReaderListLeftMouseButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -1049,7 +1024,6 @@ namespace ElvoMex
             }
         }
 
-        // HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnReaderListMouseWheel(object sender, MouseWheelEventArgs e)
         {
@@ -1142,7 +1116,7 @@ namespace ElvoMex
                     }
                     else
                     {
-                        this.scroll_counter += System.Math.Abs(e.Delta);
+                        this.scroll_counter += Math.Abs(e.Delta);
                     }
                 }
             }
@@ -1153,7 +1127,6 @@ namespace ElvoMex
         }
 
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnMouseScrollStopMovingTimerTickHandler(Object sender, EventArgs e)
         {
@@ -1188,7 +1161,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void detectAndUpdatePagination(Object sender, EventArgs e)
         {
@@ -1243,7 +1215,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void detectAndUpdatePagination(double scroll_offset)
         {
@@ -1296,7 +1267,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private int determineCurrentPageIndexFromScrollOffset()
         {
@@ -1324,7 +1294,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private int determineCurrentPageIndexFromScrollOffset(double y_offset)
         {
@@ -1352,7 +1321,6 @@ namespace ElvoMex
 
 
         // button sepiaMode
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToSepiaMode(Object sender, EventArgs e)
         {
@@ -1369,7 +1337,6 @@ namespace ElvoMex
         }
 
         // button dayMode
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToDayMode(Object sender, EventArgs e)
         {
@@ -1386,7 +1353,6 @@ namespace ElvoMex
         }
 
         // change to nightMode
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToNightMode(Object sender, EventArgs e)
         {
@@ -1403,7 +1369,6 @@ namespace ElvoMex
 
         // handler events from keyboard
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void OnApplicationKeyDownListener(Object sender, KeyEventArgs e)
         {
@@ -1475,18 +1440,17 @@ namespace ElvoMex
         }
 
         // button fullscreen advanced  :)
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToFullScreen(Object sender, MouseButtonEventArgs e)
         {
             try
             {
-                this.NavigationPanel.Visibility = System.Windows.Visibility.Collapsed;
-                this.goPrevFullScreen.Visibility = System.Windows.Visibility.Visible;
-                this.goNextFullScreen.Visibility = System.Windows.Visibility.Visible;
-                this.closeFullScreen.Visibility = System.Windows.Visibility.Visible;
-                this.fitHeightFullScreen.Visibility = System.Windows.Visibility.Visible;
-                this.fitWidthFullScreen.Visibility = System.Windows.Visibility.Visible;
+                this.NavigationPanel.Visibility = Visibility.Collapsed;
+                this.goPrevFullScreen.Visibility = Visibility.Visible;
+                this.goNextFullScreen.Visibility = Visibility.Visible;
+                this.closeFullScreen.Visibility = Visibility.Visible;
+                this.fitHeightFullScreen.Visibility = Visibility.Visible;
+                this.fitWidthFullScreen.Visibility = Visibility.Visible;
 
                 // adjust reader list view size
                 this.readerListBox.Margin = new Thickness(0, 0, 0, 0);
@@ -1509,18 +1473,17 @@ namespace ElvoMex
         }
 
         // button  normalscreen
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void changeToNormalScreen(Object sender, MouseButtonEventArgs e)
         {
             try
             {
-                this.NavigationPanel.Visibility = System.Windows.Visibility.Visible;
-                this.goPrevFullScreen.Visibility = System.Windows.Visibility.Collapsed;
-                this.goNextFullScreen.Visibility = System.Windows.Visibility.Collapsed;
-                this.closeFullScreen.Visibility = System.Windows.Visibility.Collapsed;
-                this.fitHeightFullScreen.Visibility = System.Windows.Visibility.Collapsed;
-                this.fitWidthFullScreen.Visibility = System.Windows.Visibility.Collapsed;
+                this.NavigationPanel.Visibility = Visibility.Visible;
+                this.goPrevFullScreen.Visibility = Visibility.Collapsed;
+                this.goNextFullScreen.Visibility = Visibility.Collapsed;
+                this.closeFullScreen.Visibility = Visibility.Collapsed;
+                this.fitHeightFullScreen.Visibility = Visibility.Collapsed;
+                this.fitWidthFullScreen.Visibility = Visibility.Collapsed;
 
                 // adjust reader list view size
                 readerListBox.Margin = new Thickness(0, 75, 0, 0);
@@ -1554,7 +1517,6 @@ namespace ElvoMex
         /** Lifecycle and Lifetime Handler**/
 
         // Release: for database saving last read
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public void Release()
         {
@@ -1589,7 +1551,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public void Dispose()
         {
@@ -1662,7 +1623,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onWindowClosed(object sender, EventArgs e)
         {
@@ -1676,7 +1636,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public void Reset()
         {
@@ -1753,7 +1712,6 @@ namespace ElvoMex
             }
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public void ReInit(
             string guid, string dir_path,
@@ -1782,9 +1740,9 @@ namespace ElvoMex
 
                 // the new book's notice and media button, as a new window shows them
                 this.invertReadingTooltipsConfirmed = false;
-                this.invertReadingTooltip.Visibility = this.isInvertReading ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                this.invertReadingTooltip.Visibility = this.isInvertReading ? Visibility.Visible : Visibility.Hidden;
                 this.closeMedia_Click(null, null);
-                this.viewMediaBtn.Visibility = this.has_struct ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+                this.viewMediaBtn.Visibility = this.has_struct ? Visibility.Visible : Visibility.Hidden;
 
                 this.total_pack = (this.page_count / this.pack_size) + ((this.page_count % this.pack_size) > 0 ? 1 : 0);
 
@@ -1988,7 +1946,6 @@ namespace ElvoMex
             badProcToBeKilled = null;
         }
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         private void onBadProcKillBtnPressed(object sender, MouseButtonEventArgs e)
         {
@@ -2022,7 +1979,6 @@ namespace ElvoMex
 
         public delegate void InvokeDelegate();
 
-        //HandleProcessCorruptedStateExceptions
         [HandleProcessCorruptedStateExceptions]
         public static void updateReaderLayout()
         {
@@ -2052,7 +2008,7 @@ namespace ElvoMex
 
         public static void scrollToCenterHorizontal()
         {
-            if (ReaderView.sReaderListBox.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
+            if (ReaderView.sReaderListBox.Dispatcher.Thread == Thread.CurrentThread)
             {
                 ScrollViewer sv = FindVisualChild<ScrollViewer>(ReaderView.sReaderListBox);
                 sv.ScrollToHorizontalOffset((sv.ScrollableWidth) / 2);
@@ -2067,7 +2023,7 @@ namespace ElvoMex
 
         public static void staticScrollToCurrentPage()
         {
-            if (ReaderView.sReaderListBox.Dispatcher.Thread == System.Threading.Thread.CurrentThread)
+            if (ReaderView.sReaderListBox.Dispatcher.Thread == Thread.CurrentThread)
             {
                 ALRINIAPdfPageModel page = ReaderView.sAdapter.getCurrentPageModel();
                 ReaderView.sReaderListBox.UpdateLayout();
@@ -2106,9 +2062,9 @@ namespace ElvoMex
 
         private void closeMedia_Click(object sender, RoutedEventArgs e)
         {
-            this.webMediaViewer.Visibility = System.Windows.Visibility.Hidden;
+            this.webMediaViewer.Visibility = Visibility.Hidden;
             this.webMediaViewer.Navigate(new Uri("about:blank"));
-            this.closeMedia.Visibility = System.Windows.Visibility.Hidden;
+            this.closeMedia.Visibility = Visibility.Hidden;
         }
 
     }
