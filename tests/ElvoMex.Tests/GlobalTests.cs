@@ -5,7 +5,6 @@ namespace ElvoMex.Tests
 {
     public class GlobalTests
     {
-        // job 17
         [Fact]
         public void Md5IsUpperCaseHexAndBase64IsUtf8()
         {

@@ -36,7 +36,7 @@ namespace ElvoMex.Tests
             }
         }
 
-        // job 14: closing the reader saves the book's page and the page and colour modes
+        // closing the reader saves the book's page and the page and colour modes
         [Fact]
         public void SavesTheCurrentPageOfThatBookAndTheModes()
         {
@@ -49,7 +49,7 @@ namespace ElvoMex.Tests
             Assert.Equal("2", Read("SELECT colorMode FROM users"));
         }
 
-        // job 13: back to shelf / normal reading mode
+        // back to shelf / normal reading mode
         [Fact]
         public void WritesTheReadingModeAndModeSwitchingFlags()
         {

@@ -24,7 +24,7 @@ namespace ElvoMex.Tests
             Assert.Equal((r, g, b), (c.R, c.G, c.B));
         }
 
-        // job 1: a page of the second pack, fitted to the reader's height
+        // a page of the second pack, fitted to the reader's height
         [Fact]
         public void RendersAPageOfTheSecondPackFittedToTheHeight()
         {
