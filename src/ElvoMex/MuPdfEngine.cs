@@ -121,14 +121,14 @@ namespace ElvoMex
                     return -1;
                 }
 
-                String sr = "0000000000";
-                sr = sr.Remove(10 - this.book_id_compacted.Length, this.book_id_compacted.Length);
-                sr += this.book_id_compacted;
-                String dir_path = this.dir_path + sr + "_" + pack_no + ".alrinia";
-                Global.LogMI("<" + pack_no + "> mu_init @: " + dir_path + ", pack no: " + pack_no);
+                String padded_book_id = "0000000000";
+                padded_book_id = padded_book_id.Remove(10 - this.book_id_compacted.Length, this.book_id_compacted.Length);
+                padded_book_id += this.book_id_compacted;
+                String pack_path = this.dir_path + padded_book_id + "_" + pack_no + ".alrinia";
+                Global.LogMI("<" + pack_no + "> mu_init @: " + pack_path + ", pack no: " + pack_no);
 
                 context = CreateContext(); // RE-Usable
-                doc = OpenDocument(context, Marshal.StringToHGlobalAnsi(dir_path), Marshal.StringToHGlobalAnsi(this.guid), Marshal.StringToHGlobalAnsi(this.book_id_compacted), Marshal.StringToHGlobalAnsi(this.book_id_offset), Marshal.StringToHGlobalAnsi(pack_no.ToString()));
+                doc = OpenDocument(context, Marshal.StringToHGlobalAnsi(pack_path), Marshal.StringToHGlobalAnsi(this.guid), Marshal.StringToHGlobalAnsi(this.book_id_compacted), Marshal.StringToHGlobalAnsi(this.book_id_offset), Marshal.StringToHGlobalAnsi(pack_no.ToString()));
                 Global.LogMI("muinit: doc: " + doc + ", context: " + context);
             }
             catch(Exception ex)
