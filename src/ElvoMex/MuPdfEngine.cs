@@ -251,7 +251,7 @@ namespace ElvoMex
                             for (int x = 0; x < width; x++)
                             {
                                 // Greyscale = 0.2126R + 0.7152G + 0.0722*B
-                                byte grey = (byte)(0.2126 * *(scan0Write + 0) + 0.7152 * *(scan0Write + 1) + 0.0722 * *(scan0Write + 2));
+                                byte grey = (byte)(0.2126 * *(scan0Write + 2) + 0.7152 * *(scan0Write + 1) + 0.0722 * *(scan0Write + 0));
                                 *(scan0Write + 2) = (byte)((grey * 245 / 255) % 256);
                                 *(scan0Write + 1) = (byte)((grey * 239 / 255) % 256);
                                 *(scan0Write + 0) = (byte)((grey * 220 / 255) % 256);
@@ -350,7 +350,7 @@ namespace ElvoMex
                             for (int x = 0; x < width; x++)
                             {
                                 // Greyscale = 0.2126R + 0.7152G + 0.0722*B
-                                byte grey = (byte)(0.2126 * *(scan0Write + 0) + 0.7152 * *(scan0Write + 1) + 0.0722 * *(scan0Write + 2));
+                                byte grey = (byte)(0.2126 * *(scan0Write + 2) + 0.7152 * *(scan0Write + 1) + 0.0722 * *(scan0Write + 0));
                                 *(scan0Write + 2) = (byte)((grey * 245 / 255) % 256);
                                 *(scan0Write + 1) = (byte)((grey * 239 / 255) % 256);
                                 *(scan0Write + 0) = (byte)((grey * 220 / 255) % 256);

@@ -64,8 +64,9 @@ namespace ElvoMex.Tests
             MuPdfEngine engine = Engine(false);
             AssertPage(engine.renderPageAt(1, false, -1, 200, Global.RENDERING_MODE.NIGHT_MODE), 100, 200, 0, 255, 255);
             AssertPage(engine.renderPageAt(1, true, -1, -1, Global.RENDERING_MODE.NIGHT_MODE), 50, 100, 0, 255, 255);
-            // grey = (byte)(0.2126 * B + 0.7152 * G + 0.0722 * R) = 200, then 245/255, 239/255, 220/255 of it
-            AssertPage(engine.renderPageAt(4, false, -1, 150, Global.RENDERING_MODE.SEPIA_MODE), 150, 150, 192, 187, 172);
+            // grey = (byte)(0.2126 * R + 0.7152 * G + 0.0722 * B) = 236, then 245/255, 239/255, 220/255 of it
+            AssertPage(engine.renderPageAt(4, false, -1, 150, Global.RENDERING_MODE.SEPIA_MODE), 150, 150, 226, 221, 203);
+            AssertPage(engine.renderPageAt(4, true, -1, -1, Global.RENDERING_MODE.SEPIA_MODE), 75, 75, 226, 221, 203);
             engine.Release();
         }
 
