@@ -128,7 +128,12 @@ namespace ElvoMex
                 Global.LogMI("<" + pack_no + "> mu_init @: " + pack_path + ", pack no: " + pack_no);
 
                 context = CreateContext(); // RE-Usable
-                doc = OpenDocument(context, Marshal.StringToHGlobalAnsi(pack_path), Marshal.StringToHGlobalAnsi(this.guid), Marshal.StringToHGlobalAnsi(this.book_id_compacted), Marshal.StringToHGlobalAnsi(this.book_id_offset), Marshal.StringToHGlobalAnsi(pack_no.ToString()));
+                IntPtr[] args = { Marshal.StringToHGlobalAnsi(pack_path), Marshal.StringToHGlobalAnsi(this.guid), Marshal.StringToHGlobalAnsi(this.book_id_compacted), Marshal.StringToHGlobalAnsi(this.book_id_offset), Marshal.StringToHGlobalAnsi(pack_no.ToString()) };
+                doc = OpenDocument(context, args[0], args[1], args[2], args[3], args[4]);
+                foreach (IntPtr arg in args)
+                {
+                    Marshal.FreeHGlobal(arg);
+                }
                 Global.LogMI("muinit: doc: " + doc + ", context: " + context);
             }
             catch(Exception ex)
