@@ -755,7 +755,7 @@ namespace ElvoMex
                     }
 
                     // window of reading data
-                    else this.zoomSliderThreshold -= 1;
+                    else this.zoomSliderCounter -= 1;
 
                     // completed counter => stop oscillating => read the last input value
                     if (this.zoomSliderCounter == 0) // self counter
