@@ -1688,7 +1688,7 @@ namespace ElvoMex
                 this.has_struct = false;
                 this.mediaURL = null;
 
-                scroll_threshold = -1;
+                scroll_threshold = 400;
                 scroll_counter = -1;
 
                 if (timer != null)
