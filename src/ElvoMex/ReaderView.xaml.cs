@@ -319,6 +319,7 @@ namespace ElvoMex
             {
                 this.webMediaViewer.Visibility = Visibility.Hidden;
                 this.webMediaViewer.Navigate(new Uri("about:blank"));
+                this.closeMedia.Visibility = Visibility.Hidden;
                 return;
             }
 
