@@ -978,6 +978,7 @@ namespace ElvoMex {
             isFitHeight = true;
             isFitWidth = false;
             isZoom = false;
+            zoomPercent = 100;
 
             if (MuPdfPageAdapter.isTwoPage) {
                 changingReadingMode = true;
