@@ -595,8 +595,9 @@ namespace ElvoMex {
 
             Thread thread = new Thread(new ThreadStart(
                 delegate() {
+                    MuPdfEngine engine = null;
                     try {
-                        MuPdfEngine engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
+                        engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
                         page_count, total_pack, pack_size, isInvertedReading);
                         for (int i = start_page; pageList != null && (i <= stop_page && i <= pageList.Count); i++) {
                             ALRINIAPdfPageModel spm = pageList[i - 1];
@@ -618,14 +619,13 @@ namespace ElvoMex {
                             }
                         }
                         Global.Log("goToSingleMode Finish");
-
+                    } catch (Exception exc) {
+                        Global.showExceptionDetailsWindow(exc);
+                    } finally {
                         if (engine != null) {
                             engine.Release();
                             engine = null;
                         }
-
-                    } catch (Exception exc) {
-                        Global.showExceptionDetailsWindow(exc);
                     }
 
                     ReaderView.updateReaderLayout();
@@ -681,8 +681,9 @@ namespace ElvoMex {
 
             Thread thread = new Thread(new ThreadStart(
                 delegate() {
+                    MuPdfEngine engine = null;
                     try {
-                        MuPdfEngine engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
+                        engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
                         page_count, total_pack, pack_size, isInvertedReading);
                         for (int i = start_item; i <= stop_item && i <= pageList.Count; i++) {
                             Global.Log("<gotoPageDouble> access page_model: " + (i - 1));
@@ -750,17 +751,17 @@ namespace ElvoMex {
                             }
                         }
                         Global.Log("goToDoubleMode Finish");
-
-                        if (engine != null) {
-                            engine.Release();
-                            engine = null;
-                        }
                     } catch (Exception exc) {
                         StackTrace st = new StackTrace();
                         StackFrame sf = st.GetFrame(0);
 
                         Global.Log("<" + sf.GetMethod().Name + "> NullReferenceException: " + exc.StackTrace);
                         Global.showExceptionDetailsWindow(exc);
+                    } finally {
+                        if (engine != null) {
+                            engine.Release();
+                            engine = null;
+                        }
                     }
 
                     ReaderView.updateReaderLayout();
