@@ -599,23 +599,25 @@ namespace ElvoMex {
                     try {
                         engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
                         page_count, total_pack, pack_size, isInvertedReading);
-                        for (int i = start_page; pageList != null && (i <= stop_page && i <= pageList.Count); i++) {
-                            ALRINIAPdfPageModel spm = pageList[i - 1];
-                            if (spm.getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || spm.isThumbnailShown() || force_render) {
-                                int desired_width = -1;
-                                int desired_height = -1;
-                                if (MuPdfPageAdapter.isFitHeight) {
-                                    desired_height = this.reader_height;
-                                } else if (MuPdfPageAdapter.isFitWidth) {
-                                    desired_width = this.reader_width;
-                                } else if (MuPdfPageAdapter.isZoom) {
-                                    desired_height = (int)(this.reader_height * (float)zoomPercent / 100f);
-                                }
+                        lock (pageList) {
+                            for (int i = start_page; pageList != null && (i <= stop_page && i <= pageList.Count); i++) {
+                                ALRINIAPdfPageModel spm = pageList[i - 1];
+                                if (spm.getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || spm.isThumbnailShown() || force_render) {
+                                    int desired_width = -1;
+                                    int desired_height = -1;
+                                    if (MuPdfPageAdapter.isFitHeight) {
+                                        desired_height = this.reader_height;
+                                    } else if (MuPdfPageAdapter.isFitWidth) {
+                                        desired_width = this.reader_width;
+                                    } else if (MuPdfPageAdapter.isZoom) {
+                                        desired_height = (int)(this.reader_height * (float)zoomPercent / 100f);
+                                    }
 
-                                Global.Log("going to render: " + (i));
-                                CustomBitmap bitmap = engine.renderPageAt(i, false, desired_width, desired_height, MuPdfPageAdapter.getColorMode());
-                                spm.updateBitmapData(BitmapWorker.bitmapToBitmapImage(bitmap.bitmap), bitmap.ratio, i,
-                                    false, reader_width, reader_height, engine);
+                                    Global.Log("going to render: " + (i));
+                                    CustomBitmap bitmap = engine.renderPageAt(i, false, desired_width, desired_height, MuPdfPageAdapter.getColorMode());
+                                    spm.updateBitmapData(BitmapWorker.bitmapToBitmapImage(bitmap.bitmap), bitmap.ratio, i,
+                                        false, reader_width, reader_height, engine);
+                                }
                             }
                         }
                         Global.Log("goToSingleMode Finish");
@@ -685,68 +687,70 @@ namespace ElvoMex {
                     try {
                         engine = new MuPdfEngine(guid, dir_path, book_id_compacted, book_id_offset,
                         page_count, total_pack, pack_size, isInvertedReading);
-                        for (int i = start_item; i <= stop_item && i <= pageList.Count; i++) {
-                            Global.Log("<gotoPageDouble> access page_model: " + (i - 1));
-                            ALRINIAPdfPageModel spm = pageList[i - 1];
-                            if (spm.getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || spm.isThumbnailShown()
-                            || force_render || spm.isBlank()) {
-                                int desired_width = -1;
-                                int desired_height = -1;
-                                if (MuPdfPageAdapter.isFitHeight) {
-                                    desired_height = this.reader_height;
-                                } else if (MuPdfPageAdapter.isFitWidth) {
-                                    desired_width = this.reader_width / 2;
-                                } else if (MuPdfPageAdapter.isZoom) {
-                                    Global.Log("render with zoom: " + zoomPercent + ", reader height: " + reader_height);
-                                    desired_height = (int)(this.reader_height * (float)zoomPercent / 100f);
-                                }
+                        lock (pageList) {
+                            for (int i = start_item; i <= stop_item && i <= pageList.Count; i++) {
+                                Global.Log("<gotoPageDouble> access page_model: " + (i - 1));
+                                ALRINIAPdfPageModel spm = pageList[i - 1];
+                                if (spm.getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || spm.isThumbnailShown()
+                                || force_render || spm.isBlank()) {
+                                    int desired_width = -1;
+                                    int desired_height = -1;
+                                    if (MuPdfPageAdapter.isFitHeight) {
+                                        desired_height = this.reader_height;
+                                    } else if (MuPdfPageAdapter.isFitWidth) {
+                                        desired_width = this.reader_width / 2;
+                                    } else if (MuPdfPageAdapter.isZoom) {
+                                        Global.Log("render with zoom: " + zoomPercent + ", reader height: " + reader_height);
+                                        desired_height = (int)(this.reader_height * (float)zoomPercent / 100f);
+                                    }
 
-                                if ((spm.getPageNo() + 1) <= page_count && (spm.getPageNo()) != 1) {
+                                    if ((spm.getPageNo() + 1) <= page_count && (spm.getPageNo()) != 1) {
 
-                                    //calculate desired width
-                                    if (MuPdfPageAdapter.isFitWidth) {
-                                        Point defaultDimension1 = new Point(0, 0);
-                                        Point defaultDimension2 = new Point(0, 0);
-                                        if (gEngine != null) {
-                                            defaultDimension1 = gEngine.getPageDimensionAt(spm.getPageNo());
-                                        }
-                                        if (gEngine != null) {
-                                            defaultDimension2 = gEngine.getPageDimensionAt(spm.getPageNo() + 1);
-                                        }
+                                        //calculate desired width
+                                        if (MuPdfPageAdapter.isFitWidth) {
+                                            Point defaultDimension1 = new Point(0, 0);
+                                            Point defaultDimension2 = new Point(0, 0);
+                                            if (gEngine != null) {
+                                                defaultDimension1 = gEngine.getPageDimensionAt(spm.getPageNo());
+                                            }
+                                            if (gEngine != null) {
+                                                defaultDimension2 = gEngine.getPageDimensionAt(spm.getPageNo() + 1);
+                                            }
 
-                                        if (Math.Abs(((float)defaultDimension1.X / (float)defaultDimension1.Y) -
-                                            ((float)defaultDimension2.X / (float)defaultDimension2.Y)) > 0.05) {
-                                            // if diff aspect ratio, find ideal ration that can fit both within half screen
-                                            int max_height = defaultDimension1.Y;
-                                            float width_2 = (float)defaultDimension1.Y * (float)defaultDimension2.X / (float)defaultDimension2.Y;
-                                            float total_width = defaultDimension1.X + width_2;
-                                            if (total_width != reader_width) {
-                                                desired_height = (int)(((float)reader_width * max_height) / total_width);
-                                                desired_width = -1;
+                                            if (Math.Abs(((float)defaultDimension1.X / (float)defaultDimension1.Y) -
+                                                ((float)defaultDimension2.X / (float)defaultDimension2.Y)) > 0.05) {
+                                                // if diff aspect ratio, find ideal ration that can fit both within half screen
+                                                int max_height = defaultDimension1.Y;
+                                                float width_2 = (float)defaultDimension1.Y * (float)defaultDimension2.X / (float)defaultDimension2.Y;
+                                                float total_width = defaultDimension1.X + width_2;
+                                                if (total_width != reader_width) {
+                                                    desired_height = (int)(((float)reader_width * max_height) / total_width);
+                                                    desired_width = -1;
+                                                }
                                             }
                                         }
-                                    }
-                                    CustomBitmap bitmap1 = engine.renderPageAt(spm.getPageNo(), false, desired_width,
-                                        desired_height, MuPdfPageAdapter.getColorMode());
-                                    CustomBitmap bitmap2 = engine.renderPageAt(spm.getPageNo() + 1, false, desired_width,
-                                        desired_height, MuPdfPageAdapter.getColorMode());
-                                    spm.updateBitmapData(bitmap1.bitmap, bitmap2.bitmap, (bitmap1.ratio + bitmap2.ratio),
-                                        spm.getPageNo(), false, isInvertedReading, engine);
-                                } else if ((spm.getPageNo()) == 1) {
-                                    CustomBitmap bitmap = engine.renderPageAt(spm.getPageNo(), false, desired_width,
-                                        desired_height, MuPdfPageAdapter.getColorMode());
-                                    spm.updateBitmapData(
-                                        BitmapWorker.bitmapToBitmapImage(bitmap.bitmap),
-                                        bitmap.ratio, spm.getPageNo(), false, reader_width,
-                                        reader_height, engine);
+                                        CustomBitmap bitmap1 = engine.renderPageAt(spm.getPageNo(), false, desired_width,
+                                            desired_height, MuPdfPageAdapter.getColorMode());
+                                        CustomBitmap bitmap2 = engine.renderPageAt(spm.getPageNo() + 1, false, desired_width,
+                                            desired_height, MuPdfPageAdapter.getColorMode());
+                                        spm.updateBitmapData(bitmap1.bitmap, bitmap2.bitmap, (bitmap1.ratio + bitmap2.ratio),
+                                            spm.getPageNo(), false, isInvertedReading, engine);
+                                    } else if ((spm.getPageNo()) == 1) {
+                                        CustomBitmap bitmap = engine.renderPageAt(spm.getPageNo(), false, desired_width,
+                                            desired_height, MuPdfPageAdapter.getColorMode());
+                                        spm.updateBitmapData(
+                                            BitmapWorker.bitmapToBitmapImage(bitmap.bitmap),
+                                            bitmap.ratio, spm.getPageNo(), false, reader_width,
+                                            reader_height, engine);
 
-                                } else {
-                                    CustomBitmap bitmap = engine.renderPageAt(spm.getPageNo(), false, desired_width,
-                                        desired_height, MuPdfPageAdapter.getColorMode());
-                                    spm.updateBitmapData(
-                                        BitmapWorker.bitmapToBitmapImage(bitmap.bitmap),
-                                        bitmap.ratio, spm.getPageNo(), false, reader_width,
-                                        reader_height, engine);
+                                    } else {
+                                        CustomBitmap bitmap = engine.renderPageAt(spm.getPageNo(), false, desired_width,
+                                            desired_height, MuPdfPageAdapter.getColorMode());
+                                        spm.updateBitmapData(
+                                            BitmapWorker.bitmapToBitmapImage(bitmap.bitmap),
+                                            bitmap.ratio, spm.getPageNo(), false, reader_width,
+                                            reader_height, engine);
+                                    }
                                 }
                             }
                         }
@@ -907,9 +911,11 @@ namespace ElvoMex {
                     toRemoveList.Add(pageList[i]);
                 }
 
-                for (int i = 0; i < toRemoveList.Count; i++) {
-                    toRemoveList[i].Release();
-                    pageList.Remove(toRemoveList[i]);
+                lock (pageList) {
+                    for (int i = 0; i < toRemoveList.Count; i++) {
+                        toRemoveList[i].Release();
+                        pageList.Remove(toRemoveList[i]);
+                    }
                 }
                 Thread thread = new Thread(new ThreadStart(() => {
                     for (int i = 0; i < pageList.Count; i++) {
@@ -989,12 +995,14 @@ namespace ElvoMex {
                 }
 
                 thumbGenerator.stopExecution();
-                for (int i = 0; i < pageList.Count; i++) {
-                    pageList[i].Release();
-                }
-                pageList.Clear();
-                for (int i = 1; i <= page_count; i++) {
-                    pageList.Add(new ALRINIAPdfPageModel(i, default_width, default_height));
+                lock (pageList) { //wait for the render and thumbnail threads that are going through the list
+                    for (int i = 0; i < pageList.Count; i++) {
+                        pageList[i].Release();
+                    }
+                    pageList.Clear();
+                    for (int i = 1; i <= page_count; i++) {
+                        pageList.Add(new ALRINIAPdfPageModel(i, default_width, default_height));
+                    }
                 }
                 reader.refresh();
                 reader.UpdateLayout();

@@ -155,77 +155,80 @@ namespace ElvoMex
             try
             {
                 Global.LogMI("Should_stop = " + _should_stop);
-                int render = page_to_render;
-                if (MuPdfPageAdapter.isTwoPage)
-                    render = (page_to_render / 2) + 1;
-                lock (PageList[render - 1])
+                lock (PageList)
                 {
+                    int render = page_to_render;
                     if (MuPdfPageAdapter.isTwoPage)
+                        render = (page_to_render / 2) + 1;
+                    lock (PageList[render - 1])
                     {
-                        
-                        if (MuPdfPageAdapter.isTwoPage || PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || PageList[render - 1].isUsingTwoPageMode())
+                        if (MuPdfPageAdapter.isTwoPage)
                         {
-                            if (!PageList[render - 1].isBeingPresented())
+                        
+                            if (MuPdfPageAdapter.isTwoPage || PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap() || PageList[render - 1].isUsingTwoPageMode())
                             {
-                                if ((page_to_render + 1) <= page_count && page_to_render != 1)
+                                if (!PageList[render - 1].isBeingPresented())
                                 {
-
-
-                                    int forced_width = -1;
-                                    int forced_height = -1;
-
-                                    Point page_dimen1 = new Point(0, 0);
-                                    Point page_dimen2 = new Point(0, 0);
-
-                                    if (this.engine != null)
-                                        page_dimen1 = this.engine.getPageDimensionAt(PageList[render - 1].getPageNo());
-
-                                    if (this.engine != null)
-                                        page_dimen2 = this.engine.getPageDimensionAt(PageList[render - 1].getPageNo() + 1);
-
-                                    float ratio = (float)page_dimen1.X / page_dimen1.Y;
-                                    float ratio2 = (float)page_dimen2.X / page_dimen2.Y;
-
-                                    Global.LogMI("render: " + render + ", ratio: " + ratio + ", " + ratio2);
-                                    if (Math.Abs(ratio - ratio2) > 0.05)
+                                    if ((page_to_render + 1) <= page_count && page_to_render != 1)
                                     {
-                                        float width2 = ((float)page_dimen1.Y * page_dimen2.X) / page_dimen2.Y;
-                                        float spread_width = page_dimen1.X + width2;
-                                        if (spread_width != ReaderView.getCurrentReaderWidth())
+
+
+                                        int forced_width = -1;
+                                        int forced_height = -1;
+
+                                        Point page_dimen1 = new Point(0, 0);
+                                        Point page_dimen2 = new Point(0, 0);
+
+                                        if (this.engine != null)
+                                            page_dimen1 = this.engine.getPageDimensionAt(PageList[render - 1].getPageNo());
+
+                                        if (this.engine != null)
+                                            page_dimen2 = this.engine.getPageDimensionAt(PageList[render - 1].getPageNo() + 1);
+
+                                        float ratio = (float)page_dimen1.X / page_dimen1.Y;
+                                        float ratio2 = (float)page_dimen2.X / page_dimen2.Y;
+
+                                        Global.LogMI("render: " + render + ", ratio: " + ratio + ", " + ratio2);
+                                        if (Math.Abs(ratio - ratio2) > 0.05)
                                         {
-                                            forced_height = (int)(ReaderView.getCurrentReaderWidth() * page_dimen1.Y / spread_width);
-                                            forced_width = -1;
+                                            float width2 = ((float)page_dimen1.Y * page_dimen2.X) / page_dimen2.Y;
+                                            float spread_width = page_dimen1.X + width2;
+                                            if (spread_width != ReaderView.getCurrentReaderWidth())
+                                            {
+                                                forced_height = (int)(ReaderView.getCurrentReaderWidth() * page_dimen1.Y / spread_width);
+                                                forced_width = -1;
 
+                                            }
                                         }
-                                    }
-                                    CustomBitmap img = engine.renderPageAt(page_to_render, true, forced_width, forced_height, MuPdfPageAdapter.getColorMode());
-                                    CustomBitmap img2 = engine.renderPageAt(page_to_render + 1, true, forced_width, forced_height, MuPdfPageAdapter.getColorMode());
+                                        CustomBitmap img = engine.renderPageAt(page_to_render, true, forced_width, forced_height, MuPdfPageAdapter.getColorMode());
+                                        CustomBitmap img2 = engine.renderPageAt(page_to_render + 1, true, forced_width, forced_height, MuPdfPageAdapter.getColorMode());
 
-                                    PageList[render - 1].updateBitmapData(img.bitmap, img2.bitmap, img.ratio + img2.ratio, PageList[render - 1].getPageNo(), true, this.invert_reading, this.engine);
-                                }
-                                else if (page_to_render == 1)
-                                {
-                                    CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
-                                    PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, reader_height, this.engine);
-                                }
-                                else
-                                {
-                                    CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
-                                    PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, reader_width, reader_height, this.engine);
+                                        PageList[render - 1].updateBitmapData(img.bitmap, img2.bitmap, img.ratio + img2.ratio, PageList[render - 1].getPageNo(), true, this.invert_reading, this.engine);
+                                    }
+                                    else if (page_to_render == 1)
+                                    {
+                                        CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
+                                        PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, reader_height, this.engine);
+                                    }
+                                    else
+                                    {
+                                        CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
+                                        PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, reader_width, reader_height, this.engine);
+                                    }
                                 }
                             }
                         }
-                    }
-                    else
-                    {
-                        if (!MuPdfPageAdapter.isTwoPage && PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap())
+                        else
                         {
-                            lock (PageList)
+                            if (!MuPdfPageAdapter.isTwoPage && PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap())
                             {
-                                if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
+                                lock (PageList)
                                 {
-                                    CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
-                                    PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
+                                    if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
+                                    {
+                                        CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
+                                        PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
+                                    }
                                 }
                             }
                         }
