@@ -112,6 +112,10 @@ namespace ElvoMex
                 {
                     instance = new MainActivity(guid, dir_path, username, booktitle, bookid, bookid_offset, page_count, pack_size, current_page, invert_reading, db_file_path, start_with_two_page, color_mode,
                         userToken, syncLastRead, has_struct, mediaURL);
+                    if (instance.reader == null) //the window could not be made: the next open makes a new one
+                    {
+                        instance = null;
+                    }
                 }
                 else
                 {
