@@ -50,6 +50,10 @@ namespace ElvoMex
             try
             {
                 instance = new MainActivity(Marshal.PtrToStringAnsi(churl));
+                if (instance.reader == null) //the window could not be made: there is nothing to close
+                {
+                    instance = null;
+                }
             }
             catch (Exception e)
             {
