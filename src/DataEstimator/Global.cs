@@ -125,15 +125,19 @@ namespace ElvoMex
                 using (SQLiteConnection con = new SQLiteConnection("data source = " + db_file_path))
                 {
                     con.Open();
-                    SQLiteCommand cmd = new SQLiteCommand("UPDATE users set doublePageMode = @double_page, colorMode = @color_mode", con);
-                    cmd.Parameters.AddWithValue("@double_page", doublePageMode);
-                    cmd.Parameters.AddWithValue("@color_mode", colorMode);
-                    cmd.ExecuteNonQuery();
+                    using (SQLiteCommand cmd = new SQLiteCommand("UPDATE users set doublePageMode = @double_page, colorMode = @color_mode", con))
+                    {
+                        cmd.Parameters.AddWithValue("@double_page", doublePageMode);
+                        cmd.Parameters.AddWithValue("@color_mode", colorMode);
+                        cmd.ExecuteNonQuery();
+                    }
 
-                    cmd = new SQLiteCommand("UPDATE mybooks set current_page = @curr_page WHERE book_id = @bookid", con);
-                    cmd.Parameters.AddWithValue("@curr_page", current_page);
-                    cmd.Parameters.AddWithValue("@bookid", bookid);
-                    cmd.ExecuteNonQuery();
+                    using (SQLiteCommand cmd = new SQLiteCommand("UPDATE mybooks set current_page = @curr_page WHERE book_id = @bookid", con))
+                    {
+                        cmd.Parameters.AddWithValue("@curr_page", current_page);
+                        cmd.Parameters.AddWithValue("@bookid", bookid);
+                        cmd.ExecuteNonQuery();
+                    }
                     con.Close();
 
                 }
@@ -152,9 +156,11 @@ namespace ElvoMex
                 using (SQLiteConnection con = new SQLiteConnection("data source = " + db_file_path))
                 {
                     con.Open();
-                    SQLiteCommand cmd = new SQLiteCommand("UPDATE users set lite_mode = @lite_mode", con);
-                    cmd.Parameters.AddWithValue("@lite_mode", is_lite_mode ? "1" : "0");
-                    cmd.ExecuteNonQuery();
+                    using (SQLiteCommand cmd = new SQLiteCommand("UPDATE users set lite_mode = @lite_mode", con))
+                    {
+                        cmd.Parameters.AddWithValue("@lite_mode", is_lite_mode ? "1" : "0");
+                        cmd.ExecuteNonQuery();
+                    }
                     con.Close();
                 }
             }
@@ -172,9 +178,11 @@ namespace ElvoMex
                 using (SQLiteConnection con = new SQLiteConnection("data source = " + db_file_path))
                 {
                     con.Open();
-                    SQLiteCommand cmd = new SQLiteCommand("UPDATE users set mode_switching = @mode_switching", con);
-                    cmd.Parameters.AddWithValue("@mode_switching", is_mode_changing ? "1" : "2");
-                    cmd.ExecuteNonQuery();
+                    using (SQLiteCommand cmd = new SQLiteCommand("UPDATE users set mode_switching = @mode_switching", con))
+                    {
+                        cmd.Parameters.AddWithValue("@mode_switching", is_mode_changing ? "1" : "2");
+                        cmd.ExecuteNonQuery();
+                    }
                     con.Close();
                 }
             }

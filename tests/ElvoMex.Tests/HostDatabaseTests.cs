@@ -1,6 +1,7 @@
 using System;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using ElvoMex;
 using Xunit;
 
@@ -23,7 +24,10 @@ namespace ElvoMex.Tests
             using (var con = new SQLiteConnection("data source = " + db))
             {
                 con.Open();
-                new SQLiteCommand(sql, con).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand(sql, con))
+                {
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
@@ -32,15 +36,25 @@ namespace ElvoMex.Tests
             using (var con = new SQLiteConnection("data source = " + db))
             {
                 con.Open();
-                return Convert.ToString(new SQLiteCommand(sql, con).ExecuteScalar());
+                using (var cmd = new SQLiteCommand(sql, con))
+                {
+                    return Convert.ToString(cmd.ExecuteScalar());
+                }
             }
         }
 
-        // closing the reader saves the book's page and the page and colour modes
+        // the file descriptors of this process that are open on the database file (Linux)
+        private int OpenHandles()
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget == db);
+        }
+
+        // closing the reader saves the book's page and the page and colour modes, and leaves the host's file closed
         [Fact]
         public void SavesTheCurrentPageOfThatBookAndTheModes()
         {
             Global.dbUpdate("8", db, true, "2", 33);
+            Assert.Equal(0, OpenHandles());
 
             Assert.Equal("33", Read("SELECT current_page FROM mybooks WHERE book_id = '8'"));
             Assert.Equal("1", Read("SELECT current_page FROM mybooks WHERE book_id = '7'"));
@@ -62,6 +76,7 @@ namespace ElvoMex.Tests
             Assert.Equal("1", Read("SELECT mode_switching FROM users"));
             Global.dbUpdateModeSwitchingStatus(db, false);
             Assert.Equal("2", Read("SELECT mode_switching FROM users"));
+            Assert.Equal(0, OpenHandles());
         }
     }
 }
