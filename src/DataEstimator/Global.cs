@@ -88,7 +88,7 @@ namespace ElvoMex
             return Convert.ToBase64String(bytes);
         }
         
-        static DebugWindow debugWindow = new DebugWindow();
+        static DebugWindow debugWindow;
         public static void showDebugWindow(String msg)
         {
             if (Constants.debugable && Constants.debugWindowEnable)
@@ -99,6 +99,7 @@ namespace ElvoMex
                 if (debugWindow == null)
                 {
                     debugWindow = new DebugWindow();
+                    debugWindow.Closed += (sender, e) => debugWindow = null; // a closed window cannot be shown again
                 }
                 debugWindow.Title = "Debug";
                 debugWindow.errTxtBox.Text += "\n[" + sf.GetMethod().Name + "] [" + sf2.GetMethod().Name + "] " + msg;
