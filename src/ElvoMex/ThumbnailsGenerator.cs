@@ -222,13 +222,10 @@ namespace ElvoMex
                         {
                             if (!MuPdfPageAdapter.isTwoPage && PageList[render - 1].getBitmapData() == ALRINIAPdfPageModel.getBlankBitmap())
                             {
-                                lock (PageList)
+                                if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
                                 {
-                                    if (!PageList[render - 1].isBeingPresented() && PageList.Count > render - 1)
-                                    {
-                                        CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
-                                        PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
-                                    }
+                                    CustomBitmap image = engine.renderPageAt(page_to_render, true, -1, -1, MuPdfPageAdapter.getColorMode());
+                                    PageList[render - 1].updateBitmapData(BitmapWorker.bitmapToBitmapImage(image.bitmap), image.ratio, PageList[render - 1].getPageNo(), true, ThumbnailsGenerator.reader_width, ThumbnailsGenerator.reader_height, this.engine);
                                 }
                             }
                         }
